@@ -61,7 +61,7 @@ internal sealed class App : System.Windows.Application
         // Unreadable or invalid settings yield defaults plus a warning instead of throwing.
         preferences = store.Load(out var warning);
         controller = new WindowsController();
-        controller.HotkeyPressed += () => controller.Lock(turnOffDisplay: true);
+        controller.HotkeyPressed += () => controller.Lock(sleep: true);
         controller.Notice += Notice;
 
         clothesline = new Clothesline(store.DirectoryPath, Notice);
@@ -293,7 +293,7 @@ internal sealed class App : System.Windows.Application
             settingsWindow = new SettingsWindow(
                 preferences.Hotkey,
                 StartupRegistration.Enabled,
-                () => controller.Lock(turnOffDisplay: true),
+                () => controller.Lock(sleep: true),
                 Save,
                 controller.SuspendHotkey,
                 RestoreHotkey,

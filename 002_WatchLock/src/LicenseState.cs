@@ -1,0 +1,8 @@
+namespace WatchLock;
+
+internal enum LicenseState
+{
+    Trial,
+    Licensed,
+    Expired,
+}
