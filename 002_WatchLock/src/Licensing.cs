@@ -16,7 +16,7 @@ public static class License
     public const int MaxDevices = 2;
     public static readonly TimeSpan TrialLength = TimeSpan.FromDays(3);
     public static readonly TimeSpan RecheckInterval = TimeSpan.FromDays(7);
-    public const string ActivationUrl = "https://activate.watchlock.example";
+    public const string ActivationUrl = "https://activate.watchlock.example/";
     public const string PurchaseUrl = "https://watchlock.example/#buy";
 
     /// <summary>
