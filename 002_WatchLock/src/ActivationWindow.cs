@@ -16,7 +16,6 @@ internal sealed class ActivationWindow : Window
     private readonly TextBox code;
     private readonly Button activate;
     private readonly TextBlock message;
-    private static readonly Brush Ink = new SolidColorBrush(Color.FromRgb(0x24, 0x2e, 0x3e));
 
     public ActivationWindow(Licensing licensing)
     {
@@ -24,7 +23,7 @@ internal sealed class ActivationWindow : Window
         Title = "Watch Lock · 授权信息";
         Width = 520; SizeToContent = SizeToContent.Height; ResizeMode = ResizeMode.NoResize;
         Background = new SolidColorBrush(Color.FromRgb(0xf6, 0xf8, 0xfc));
-        Foreground = Ink;
+        Foreground = SettingsWindow.Ink;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         FontFamily = new FontFamily("Microsoft YaHei UI");
         FontSize = 14;
@@ -45,18 +44,17 @@ internal sealed class ActivationWindow : Window
             FontSize = 13,
             Padding = new Thickness(8),
             TextWrapping = TextWrapping.Wrap,
-            AcceptsReturn = false,
             BorderBrush = Brushes.LightSteelBlue,
             ToolTip = "粘贴激活码，例如 WL-XXXXXXXX-…",
         };
         stack.Children.Add(code);
 
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 14, 0, 0) };
-        activate = Button("激活", primary: true);
+        activate = SettingsWindow.Button("激活", primary: true);
         activate.IsDefault = true;
         activate.Click += async (_, _) => await ActivateCode();
         buttons.Children.Add(activate);
-        var buy = Button("购买激活码", primary: false);
+        var buy = SettingsWindow.Button("购买激活码", primary: false);
         buy.Click += (_, _) =>
         {
             try { Process.Start(new ProcessStartInfo(License.PurchaseUrl) { UseShellExecute = true }); }
@@ -70,18 +68,6 @@ internal sealed class ActivationWindow : Window
         Content = stack;
         ShowState();
     }
-
-    private static Button Button(string label, bool primary) => new()
-    {
-        Content = label,
-        Padding = new Thickness(14, 9, 14, 9),
-        Margin = new Thickness(0, 0, 10, 0),
-        BorderThickness = new Thickness(0),
-        Background = primary
-            ? new SolidColorBrush(Color.FromRgb(0x4e, 0x73, 0xf5))
-            : new SolidColorBrush(Color.FromRgb(0xe5, 0xeb, 0xf4)),
-        Foreground = primary ? Brushes.White : Ink,
-    };
 
     private void ShowState()
     {

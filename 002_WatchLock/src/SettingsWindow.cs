@@ -15,7 +15,7 @@ internal sealed class SettingsWindow : Window
     private readonly TextBlock status;
     private readonly CheckBox startup;
     private readonly Action resume;
-    private static readonly Brush Ink = new SolidColorBrush(Color.FromRgb(0x24, 0x2e, 0x3e));
+    internal static readonly Brush Ink = new SolidColorBrush(Color.FromRgb(0x24, 0x2e, 0x3e));
 
     /// <summary>
     /// save returns an error message, or null on success.
@@ -158,7 +158,7 @@ internal sealed class SettingsWindow : Window
         Closed += (_, _) => resume();
     }
 
-    private static Button Button(string label, bool primary) => new()
+    internal static Button Button(string label, bool primary) => new()
     {
         Content = label,
         Padding = new Thickness(14, 9, 14, 9),
