@@ -5,8 +5,6 @@ namespace WatchLock.Tests;
 /// <summary>The clothesline record and drops into folder cards.</summary>
 public class ShelfTests
 {
-    static string Join(params string[] parts) => Path.Combine(parts);
-
     [Fact]
     public void DroppingAFileOntoAFolderCardMovesItAndTakesItsCardDown()
     {
@@ -23,7 +21,7 @@ public class ShelfTests
             store.Moved(action.Source, action.Destination);
         }
         Assert.False(File.Exists(file));
-        Assert.Equal("hello", File.ReadAllText(Join(folder, "note.txt")));
+        Assert.Equal("hello", File.ReadAllText(Path.Combine(folder, "note.txt")));
         Assert.Equal([folder], store.Items);
     }
 
@@ -35,7 +33,7 @@ public class ShelfTests
         var upper = temp.File("A.txt");
         var folder = temp.Folder("docs");
         var store = new ShelfStore(temp.Folder("data"));
-        Assert.Equal(2, store.Add([lower, Join(temp.Path, "missing.txt"), upper, folder]));
+        Assert.Equal(2, store.Add([lower, Path.Combine(temp.Path, "missing.txt"), upper, folder]));
         Assert.Equal(0, store.Add([lower]));
 
         var reloaded = new ShelfStore(store.DataDirectory);
@@ -89,14 +87,14 @@ public class ShelfTests
     {
         using var temp = new TempFolder();
         var folder = temp.Folder("project");
-        var inside = temp.File(Join("project", "sub", "plan.txt"));
+        var inside = temp.File(Path.Combine("project", "sub", "plan.txt"));
         var other = temp.File("other.txt");
         var store = new ShelfStore(temp.Folder("data"));
         store.Add([folder, inside, other]);
 
-        var destination = Join(temp.Path, "archive", "project");
+        var destination = Path.Combine(temp.Path, "archive", "project");
         store.Moved(folder + Path.DirectorySeparatorChar, destination);
-        Assert.Equal([Join(destination, "sub", "plan.txt"), other], store.Items);
+        Assert.Equal([Path.Combine(destination, "sub", "plan.txt"), other], store.Items);
     }
 
     [Fact]
@@ -104,14 +102,14 @@ public class ShelfTests
     {
         using var temp = new TempFolder();
         var data = temp.Folder("data");
-        var absolute = Join(temp.Path, "x.txt");
-        File.WriteAllText(Join(data, "clothesline.json"),
+        var absolute = Path.Combine(temp.Path, "x.txt");
+        File.WriteAllText(Path.Combine(data, "clothesline.json"),
             System.Text.Json.JsonSerializer.Serialize(new[] { "", "  ", "relative/y.txt", absolute, absolute.ToUpperInvariant() }));
         var store = new ShelfStore(data);
         store.Load();
         Assert.Equal([absolute], store.Items);
 
-        File.WriteAllText(Join(data, "clothesline.json"), "null");
+        File.WriteAllText(Path.Combine(data, "clothesline.json"), "null");
         Assert.Throws<InvalidDataException>(() => new ShelfStore(data).Load());
     }
 
@@ -121,7 +119,7 @@ public class ShelfTests
         using var temp = new TempFolder();
         var file = temp.File("report.txt", "r");
         var folder = temp.Folder("photos");
-        temp.File(Join("photos", "cat.png"), "meow");
+        temp.File(Path.Combine("photos", "cat.png"), "meow");
         var target = temp.Folder("target");
 
         var plans = FileTransfers.Plan([file, folder], target);
@@ -129,8 +127,8 @@ public class ShelfTests
         foreach (var plan in plans) FileTransfers.Execute(plan, copy: false);
         Assert.False(File.Exists(file));
         Assert.False(Directory.Exists(folder));
-        Assert.Equal("r", File.ReadAllText(Join(target, "report.txt")));
-        Assert.Equal("meow", File.ReadAllText(Join(target, "photos", "cat.png")));
+        Assert.Equal("r", File.ReadAllText(Path.Combine(target, "report.txt")));
+        Assert.Equal("meow", File.ReadAllText(Path.Combine(target, "photos", "cat.png")));
     }
 
     [Fact]
@@ -138,16 +136,16 @@ public class ShelfTests
     {
         using var temp = new TempFolder();
         var folder = temp.Folder("album");
-        temp.File(Join("album", "one.jpg"), "1");
-        temp.File(Join("album", "deep", "two.jpg"), "2");
-        temp.Folder(Join("album", "empty"));
+        temp.File(Path.Combine("album", "one.jpg"), "1");
+        temp.File(Path.Combine("album", "deep", "two.jpg"), "2");
+        temp.Folder(Path.Combine("album", "empty"));
         var target = temp.Folder("backup");
 
         FileTransfers.Execute(FileTransfers.Plan([folder], target).Single(), copy: true);
-        Assert.Equal("1", File.ReadAllText(Join(folder, "one.jpg")));
-        Assert.Equal("1", File.ReadAllText(Join(target, "album", "one.jpg")));
-        Assert.Equal("2", File.ReadAllText(Join(target, "album", "deep", "two.jpg")));
-        Assert.True(Directory.Exists(Join(target, "album", "empty")));
+        Assert.Equal("1", File.ReadAllText(Path.Combine(folder, "one.jpg")));
+        Assert.Equal("1", File.ReadAllText(Path.Combine(target, "album", "one.jpg")));
+        Assert.Equal("2", File.ReadAllText(Path.Combine(target, "album", "deep", "two.jpg")));
+        Assert.True(Directory.Exists(Path.Combine(target, "album", "empty")));
         Assert.Equal(["album"], Directory.GetFileSystemEntries(target).Select(Path.GetFileName));
     }
 
@@ -157,13 +155,13 @@ public class ShelfTests
         using var temp = new TempFolder();
         var file = temp.File("a.txt");
         var folder = temp.Folder("box");
-        var child = temp.Folder(Join("box", "inner"));
-        var inside = temp.File(Join("box", "b.txt"));
+        var child = temp.Folder(Path.Combine("box", "inner"));
+        var inside = temp.File(Path.Combine("box", "b.txt"));
         var target = temp.Folder("target");
-        temp.File(Join("target", "taken.txt"));
+        temp.File(Path.Combine("target", "taken.txt"));
         var taken = temp.File("taken.txt");
-        var twin = temp.File(Join("other", "a.txt"));
-        var linked = Join(temp.Path, "link");
+        var twin = temp.File(Path.Combine("other", "a.txt"));
+        var linked = Path.Combine(temp.Path, "link");
         Directory.CreateSymbolicLink(linked, target);
 
         Assert.Throws<IOException>(() => FileTransfers.Plan([taken], target));
@@ -171,9 +169,9 @@ public class ShelfTests
         Assert.Throws<IOException>(() => FileTransfers.Plan([folder], child));
         Assert.Throws<IOException>(() => FileTransfers.Plan([folder, inside], target));
         Assert.Throws<IOException>(() => FileTransfers.Plan([file, twin], target));
-        Assert.Throws<FileNotFoundException>(() => FileTransfers.Plan([Join(temp.Path, "gone.txt")], target));
+        Assert.Throws<FileNotFoundException>(() => FileTransfers.Plan([Path.Combine(temp.Path, "gone.txt")], target));
         Assert.Throws<IOException>(() => FileTransfers.Plan([file], linked));
-        Assert.Throws<DirectoryNotFoundException>(() => FileTransfers.Plan([file], Join(temp.Path, "nowhere")));
+        Assert.Throws<DirectoryNotFoundException>(() => FileTransfers.Plan([file], Path.Combine(temp.Path, "nowhere")));
         Assert.True(File.Exists(file) && File.Exists(taken) && Directory.Exists(folder));
     }
 
@@ -182,7 +180,7 @@ public class ShelfTests
     {
         using var temp = new TempFolder();
         var folder = temp.Folder("box");
-        var file = temp.File(Join("box", "a.txt"), "same");
+        var file = temp.File(Path.Combine("box", "a.txt"), "same");
         var plan = FileTransfers.Plan([file], folder).Single();
         Assert.True(plan.NoOp);
         FileTransfers.Execute(plan, copy: true);
