@@ -150,7 +150,7 @@ try{Store.Clear();RenderAll();}catch(Exception ex){notice($"未能保存卡片�
 void RenderAll(){foreach(var pair in windows)pair.panel.RenderCards();}
 internal void EditImage(string path){
 try{
-var image=ReadImage(path);
+var image=ReadImage(path,0);
 if(image is null){notice("无法读取图片。");return;}
 // Multiplied as long so large dimensions don't overflow int; exactly 64,000,000 pixels is still
 // accepted.
@@ -167,11 +167,12 @@ RenderAll();Copy(saved);
 }
 static readonly string[] ImageExtensions={".png",".jpg",".jpeg",".bmp",".gif",".tif",".tiff"};
 internal static bool IsImage(string path)=>ImageExtensions.Contains(Path.GetExtension(path).ToLowerInvariant());
-internal static BitmapSource? ReadImage(string path){
+internal static BitmapSource? ReadImage(string path,int width=300){
 if(!IsImage(path)||!File.Exists(path)||(File.GetAttributes(path)&FileAttributes.Offline)!=0)return null;
 using var stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete);
-// Decodes at 300 px width. OnLoad plus Freeze read the whole image before the stream closes.
-var image=new BitmapImage();image.BeginInit();image.CacheOption=BitmapCacheOption.OnLoad;image.DecodePixelWidth=300;image.StreamSource=stream;image.EndInit();image.Freeze();return image;
+// Previews decode at 300 px width; EditImage passes 0, which WPF reads as the full size.
+// OnLoad plus Freeze read the whole image before the stream closes.
+var image=new BitmapImage();image.BeginInit();image.CacheOption=BitmapCacheOption.OnLoad;image.DecodePixelWidth=width;image.StreamSource=stream;image.EndInit();image.Freeze();return image;
 }
 internal void Copy(string path){
 try{
