@@ -180,9 +180,18 @@ internal static class Setup
         builder.AppendLine("Remove-Item -LiteralPath " + Q(DesktopLink) + " -Force -ErrorAction SilentlyContinue");
         builder.AppendLine("Remove-ItemProperty -Path 'HKCU:\\Software\\Microsoft\\Windows\\CurrentVersion\\Run' -Name 'WatchLockWindows' -ErrorAction SilentlyContinue");
         builder.AppendLine("Remove-Item -Path 'HKCU:\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\WatchLock' -Recurse -Force -ErrorAction SilentlyContinue");
-        // 正在运行的 exe 先释放掉所在目录，再延迟删除（脚本完成后 2 秒）。
+        // Only the files unpacked from the payload are removed, so a folder that already held other
+        // files (a drive root, Documents) keeps them.
+        using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip")!)
+        using (var archive = new ZipArchive(stream, ZipArchiveMode.Read))
+            foreach (var entry in archive.Entries.Where(e => e.Name.Length > 0))
+            {
+                var full = entry.FullName.Replace('\\', '/');
+                builder.AppendLine("Remove-Item -LiteralPath (Join-Path $dir " + Q(full.Substring(full.IndexOf('/') + 1)) + ") -Force -ErrorAction SilentlyContinue");
+            }
+        // 正在运行的脚本先释放掉所在目录，再延迟删除脚本本身，目录空了才删（脚本完成后 2 秒）。
         builder.AppendLine("Set-Location $env:TEMP");
-        builder.AppendLine("Start-Process cmd.exe -ArgumentList ('/c timeout /t 2 /nobreak >nul & rmdir /s /q \"' + $dir + '\"') -WindowStyle Hidden");
+        builder.AppendLine("Start-Process cmd.exe -ArgumentList ('/c timeout /t 2 /nobreak >nul & del /f /q \"' + (Join-Path $dir 'uninstall.ps1') + '\" & rmdir \"' + $dir + '\"') -WindowStyle Hidden");
         builder.AppendLine("[System.Windows.Forms.MessageBox]::Show('Watch Lock 已卸载。', '卸载 Watch Lock') | Out-Null");
         return builder.ToString();
     }

@@ -65,6 +65,18 @@ public sealed class SetupTests : IDisposable
     }
 
     [Fact]
+    public void UninstallFromAFolderWithOtherFilesRemovesOnlyTheInstalledOnes()
+    {
+        var folder = Install("Documents");
+        File.WriteAllText(Path.Combine(folder, "notes.txt"), "mine");
+        var script = File.ReadAllText(Path.Combine(folder, "uninstall.ps1"));
+        foreach (var name in Directory.GetFiles(folder).Select(Path.GetFileName).Except(new[] { "notes.txt", "uninstall.ps1" }))
+            Assert.Contains("Remove-Item -LiteralPath (Join-Path $dir '" + name + "')", script);
+        Assert.DoesNotContain("notes.txt", script);
+        Assert.DoesNotContain("rmdir /s", script);
+    }
+
+    [Fact]
     public void UpdateGoesBackIntoTheInstalledFolder()
     {
         var folder = Install("Apps");
