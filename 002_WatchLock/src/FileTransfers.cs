@@ -101,7 +101,11 @@ public static class FileTransfers
             }
             else File.Copy(plan.Source, plan.Destination, false);
         }
-        else if (plan.Directory) Directory.Move(plan.Source, plan.Destination);
+        else if (plan.Directory && string.Equals(Path.GetPathRoot(plan.Source), Path.GetPathRoot(plan.Destination),
+                StringComparison.OrdinalIgnoreCase)) Directory.Move(plan.Source, plan.Destination);
+        // Directory.Move cannot leave its drive, so a folder moving to another drive is copied
+        // whole first and the original deleted after.
+        else if (plan.Directory) { Execute(plan, copy: true); Directory.Delete(plan.Source, true); }
         else File.Move(plan.Source, plan.Destination, false);
     }
 

@@ -38,7 +38,7 @@ public static class UpdateRules
         {
             var parsed=JsonSerializer.Deserialize<UpdateManifest>(manifest,new JsonSerializerOptions { PropertyNameCaseInsensitive=true });
             // A SHA-256 digest in hex is exactly 64 characters, and Size must be positive.
-            if(parsed==null || !Version.TryParse(parsed.Version,out _) || parsed.Sha256.Length!=64 || parsed.Size<=0) { return null; }
+            if(parsed==null || !Version.TryParse(parsed.Version,out _) || parsed.Sha256?.Length!=64 || parsed.Size<=0) { return null; }
             // Null members are replaced with empty values, so callers need no null checks.
             return parsed with { Parts=parsed.Parts??[], Notes=parsed.Notes??"", Url=parsed.Url??"" };
         }

@@ -37,6 +37,7 @@ internal sealed class Updater
     {
         if(!Available) { throw new InvalidOperationException("这个版本没有更新签名，无法自动更新。"); }
         Exception? lastError=null;
+        bool upToDate=false;
         // Try alternate origins so an outage or stale edge cache cannot show a false "already latest".
         foreach(var feed in Feeds)
         {
@@ -51,9 +52,9 @@ internal sealed class Updater
                 if(!UpdateRules.Verify(manifest,signature,PublicKeyB64)) { lastError=new InvalidDataException("更新信息签名不对，已忽略。"); continue; }
                 var info=UpdateRules.Parse(manifest);
                 if(info==null) { lastError=new InvalidDataException("更新信息格式无效。"); continue; }
-                // The first verified manifest decides. If it is not newer, the result is null and
-                // no other feed is tried.
-                return UpdateRules.IsNewer(info.Version,Current)?new Found(info,feed):null;
+                if(UpdateRules.IsNewer(info.Version,Current)) { return new Found(info,feed); }
+                // A verified manifest that is not newer may be a stale cache, so the next feed is tried.
+                upToDate=true;
             }
             // Only network failures fall over to the next origin; programming errors (bad key
             // format, disposed state) must surface instead of discard and blame the network.
@@ -61,6 +62,8 @@ internal sealed class Updater
             catch(TaskCanceledException ex) { lastError=ex; }
             catch(IOException ex) { lastError=ex; }
         }
+        // Null once a feed answered and none had a newer version.
+        if(upToDate) { return null; }
         // Reached only when every feed failed; the last failure is kept as the inner exception.
         throw new InvalidOperationException("连不上更新服务器，请稍后再试。",lastError);
     }
