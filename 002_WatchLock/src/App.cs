@@ -61,7 +61,7 @@ internal sealed class App : System.Windows.Application
         // Unreadable or invalid settings yield defaults plus a warning instead of throwing.
         preferences = store.Load(out var warning);
         controller = new WindowsController();
-        controller.HotkeyPressed += () => controller.Lock(sleep: true);
+        controller.HotkeyPressed += () => controller.Lock(turnOffDisplay: true);
         controller.Notice += Notice;
 
         clothesline = new Clothesline(store.DirectoryPath, Notice);
@@ -293,7 +293,7 @@ internal sealed class App : System.Windows.Application
             settingsWindow = new SettingsWindow(
                 preferences.Hotkey,
                 StartupRegistration.Enabled,
-                () => controller.Lock(sleep: true),
+                () => controller.Lock(turnOffDisplay: true),
                 Save,
                 controller.SuspendHotkey,
                 RestoreHotkey,
@@ -327,7 +327,6 @@ internal sealed class App : System.Windows.Application
 
         var old = preferences;
         bool startupBefore;
-        string? outcome;
         try
         {
             startupBefore = StartupRegistration.Enabled;
@@ -338,8 +337,7 @@ internal sealed class App : System.Windows.Application
             // is saved and the old hotkey returns.
             controller.SetHotkey(old.Hotkey, out _);
             Log(e);
-            outcome = "无法读取开机启动设置，未保存。";
-            return outcome;
+            return "无法读取开机启动设置，未保存。";
         }
         try
         {
@@ -348,7 +346,7 @@ internal sealed class App : System.Windows.Application
             store.Save(next);
             preferences = next;
             UpdateTray();
-            outcome = null;
+            return null;
         }
         catch (Exception e)
         {
@@ -362,9 +360,8 @@ internal sealed class App : System.Windows.Application
             {
                 Log(ex);
             }
-            outcome = "保存失败，请检查文件权限或安全软件限制；原快捷键已尝试恢复。";
+            return "保存失败，请检查文件权限或安全软件限制；原快捷键已尝试恢复。";
         }
-        return outcome;
     }
 
     private void Notice(string message)

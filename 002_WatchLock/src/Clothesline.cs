@@ -20,7 +20,7 @@ using Forms = System.Windows.Forms;
 namespace WatchLock;
 
 sealed class Clothesline:IDisposable{
-readonly Action<string> notice;const string OwnClipboard="WatchLock.Clothesline.Clipboard";const int MaximumPlainItems=60;const int MaximumImageBytes=12582912;
+readonly Action<string> notice;const string OwnClipboard="WatchLock.Clothesline.Clipboard";const int MaximumPlainItems=ShelfStore.MaximumItems;const int MaximumImageBytes=12582912;
 internal ShelfStore Store{get;}internal bool AutoImages{get;private set;}readonly DispatcherTimer timer,hoverTimer;bool enabled,disposed;
 internal bool Enabled=>enabled;readonly List<(EdgeWindow edge,RopeWindow panel)> windows=[];bool rebuilding;DateTime hoverSince=DateTime.MinValue;string hoverScreen="",screenSignature="";
 readonly List<FlightWindow> flights=[];uint clipboardSequence;int clipboardGeneration;string previousImageHash="";bool captureBusy;
@@ -291,7 +291,7 @@ hover=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(450)};hover.Tick+=(
 DragEnter+=(_,e)=>{panel.AcceptDrag(e);if(e.Effects!=DragDropEffects.None)panel.Reveal();};DragOver+=(_,e)=>panel.AcceptDrag(e);Drop+=(_,e)=>panel.AcceptDrop(e);
 // Adds WS_EX_NOACTIVATE and WS_EX_TOOLWINDOW to the extended style, so the strip never takes focus
 // and stays out of Alt+Tab.
-SourceInitialized+=(_,_)=>{var handle=new WindowInteropHelper(this).Handle;Native.SetWindowLong(handle,-20,Native.GetWindowLong(handle,-20)|0x08000000|0x80);};
+SourceInitialized+=(_,_)=>{var handle=new WindowInteropHelper(this).Handle;Native.SetWindowLong(handle,Native.GWL_EXSTYLE,Native.GetWindowLong(handle,Native.GWL_EXSTYLE)|Native.WS_EX_NOACTIVATE|Native.WS_EX_TOOLWINDOW);};
 Closed+=(_,_)=>hover.Stop();
 }
 }

@@ -135,10 +135,10 @@ internal sealed class CardMotion
 
     private void Apply()
     {
-        double l=x.Value;
+        double centre=x.Value;
         // The card hangs on the rope curve at its x position, 3 lower while dragged.
-        double top=RopeLayout.Y(l,Span)+drop.Value+(Dragging?3:0);
-        Canvas.SetLeft(Card,l-CardWidth/2); Canvas.SetTop(Card,top-8);
+        double top=RopeLayout.Y(centre,Span)+drop.Value+(Dragging?3:0);
+        Canvas.SetLeft(Card,centre-CardWidth/2); Canvas.SetTop(Card,top-8);
         // A dragged card is drawn above the others.
         Panel.SetZIndex(Card,Dragging?10:0);
         rotation.Angle=angle.Value;

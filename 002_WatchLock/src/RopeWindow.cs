@@ -425,8 +425,7 @@ internal sealed class RopeWindow : Window
         // Measures off-layout to learn the pill's width now, so it can be centred under the card.
         pill.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
         Canvas.SetLeft(pill, Canvas.GetLeft(card) + (CardWidth - pill.DesiredSize.Width) / 2);
-        var t = Canvas.GetTop(card) + 150;
-        Canvas.SetTop(pill, t);
+        Canvas.SetTop(pill, Canvas.GetTop(card) + 150);
         Panel.SetZIndex(pill, 20);
         cards.Children.Add(pill);
         // Opacity / Y 都是 DependencyProperty，WPF 在合成那一层自己线性插值，不用自己启定时器。
@@ -454,7 +453,7 @@ internal sealed class RopeWindow : Window
         }
         // 这一刻的摆动角度带进落体。
         var angle = card.Tag is CardMotion motion ? motion.Angle : 0;
-        if (card.Tag is CardMotion) ((CardMotion)card.Tag).Stop();
+        (card.Tag as CardMotion)?.Stop();
         // 落下动画从卡片的屏幕位置开始。
         Point origin;
         // PointToScreen throws when the canvas has no presentation source (for example, when the
@@ -755,14 +754,14 @@ internal sealed class RopeWindow : Window
             IsHitTestVisible = false,
             Effect = new DropShadowEffect { BlurRadius = 4, ShadowDepth = 1.5, Opacity = .3, Direction = 270 },
         };
-        var peg_hole = new Grid();
-        peg_hole.Children.Add(new Border
+        var pegHole = new Grid();
+        pegHole.Children.Add(new Border
         {
             Width = 5, Height = 1.4, CornerRadius = new CornerRadius(.7),
             Background = new SolidColorBrush(Color.FromArgb(0x52, 0, 0, 0)),
             VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 8.5, 0, 0),
         });
-        peg.Child = peg_hole;
+        peg.Child = pegHole;
         holder.Children.Add(peg);
         var remove = new Border
         {

@@ -120,8 +120,8 @@ internal sealed class SettingsWindow : Window
         saveButton.Click += (_, _) =>
         {
             // A non-null result is shown as an error; the draft is kept so the user can retry.
-            var save_message = save(draft, startup.IsChecked == true);
-            SetStatus(save_message ?? "设置已保存", save_message is not null);
+            var problem = save(draft, startup.IsChecked == true);
+            SetStatus(problem ?? "设置已保存", problem is not null);
         };
         buttons.Children.Add(saveButton);
         var lockButton = Button("立即锁屏并熄屏", primary: false);

@@ -131,13 +131,13 @@ internal sealed class WindowsController : IDisposable
         registered = false;
     }
 
-    public void Lock(bool sleep)
+    public void Lock(bool turnOffDisplay)
     {
         // Presses during a pending lock-and-blank request are ignored.
         if (gate.Pending) return;
         // The gate and deadline are armed before LockWorkStation so the session-lock message finds
         // a pending request.
-        if (sleep && sessionNotifications)
+        if (turnOffDisplay && sessionNotifications)
         {
             gate.Request();
             deadline.Start();
@@ -150,7 +150,7 @@ internal sealed class WindowsController : IDisposable
             Notice?.Invoke("无法发起锁屏：" + new Win32Exception(Marshal.GetLastWin32Error()).Message);
             return;
         }
-        if (sleep && !sessionNotifications)
+        if (turnOffDisplay && !sessionNotifications)
         {
             Notice?.Invoke("已发送锁屏请求；无法订阅系统锁屏回执，因此未继续熄屏。");
         }
